@@ -27,13 +27,13 @@ namespace WWL3
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            Thread logos = new Thread(Logos);
-            logos.Start();
-
             NotifyIcon ni = new NotifyIcon();
             ni.Icon = Properties.Resources.upd;
             ni.Text = "Проверка обновлений...";
             ni.Visible = true;
+
+            Thread logos = new Thread(Logos);
+            logos.Start();
 
             Clear();
             
