@@ -162,17 +162,18 @@ namespace WWL3
                 {
                     IPAddress ipAddr = IPAddress.Parse(new LocalConf("wwl_ip").value);
                     IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, 8066);
-                    Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                    {
+                        sender.Connect(ipEndPoint);
 
-                    sender.Connect(ipEndPoint);
+                        string cmd = "VER";
+                        byte[] msg = Encoding.Unicode.GetBytes(cmd);
+                        int bytesSent = sender.Send(msg);
 
-                    string cmd = "VER";
-                    byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                    int bytesSent = sender.Send(msg);
-
-                    int bytesRec = sender.Receive(receiveBytes);
-                    sender.Shutdown(SocketShutdown.Both);
-                    sender.Close();
+                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Shutdown(SocketShutdown.Both);
+                        sender.Close();
+                    }
 
                     stringData = Encoding.UTF8.GetString(receiveBytes);
                     
@@ -181,7 +182,6 @@ namespace WWL3
                 {
                     stringData = "ERROR";
                     new Log(ex.ToString());
-                    continue;
                 }
                 break;
             }
@@ -199,17 +199,18 @@ namespace WWL3
                 {
                     IPAddress ipAddr = IPAddress.Parse(new LocalConf("wwl_ip").value);
                     IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, 8066);
-                    Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                    {
+                        sender.Connect(ipEndPoint);
 
-                    sender.Connect(ipEndPoint);
+                        string cmd = "CFG:"+name+"~~D";
+                        byte[] msg = Encoding.Unicode.GetBytes(cmd);
+                        int bytesSent = sender.Send(msg);
 
-                    string cmd = "CFG:"+name+"~~D";
-                    byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                    int bytesSent = sender.Send(msg);
-
-                    int bytesRec = sender.Receive(receiveBytes);
-                    sender.Shutdown(SocketShutdown.Both);
-                    sender.Close();
+                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Shutdown(SocketShutdown.Both);
+                        sender.Close();
+                    }
 
                     stringData = Encoding.UTF8.GetString(receiveBytes);
                     
@@ -237,55 +238,59 @@ namespace WWL3
                     IPAddress ipAddr = IPAddress.Parse(new LocalConf("wwl_ip").value);
                     IPEndPoint localEndPoint = new IPEndPoint(ipAddr, 8066);
 
-                    Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp);
-                    sender.Connect(localEndPoint);
-                    
-                    string cmd = "FAL:"+name;
-                    byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                    sender.Send(msg);
-                                        
-                    int received = sender.Receive(recvBuffer);
-                    Thread.Sleep(100);
-                    String data = Encoding.Default.GetString(recvBuffer, 0, received);
-
-                    if (data != "0:0")
+                    using (Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp))
                     {
-                        int bytesSent = Convert.ToInt32(data.Substring(0, data.IndexOf("<HASH>")));
-                        hash = data.Substring(data.IndexOf("<HASH>") + 6);
-                        hash = hash.Substring(0, hash.IndexOf("<START>"));
-                        String tmp = String.Format("{0}.tmp", name);
-                        FileStream FS = new FileStream(tmp, FileMode.Create);
-                        FS.Write(Encoding.Default.GetBytes(data.Substring(data.IndexOf("<START>") + 7)), 0, Encoding.Default.GetBytes(data.Substring(data.IndexOf("<START>") + 7)).Length);
+                        sender.Connect(localEndPoint);
+                    
+                        string cmd = "FAL:"+name;
+                        byte[] msg = Encoding.Unicode.GetBytes(cmd);
+                        sender.Send(msg);
+                                        
+                        int received = sender.Receive(recvBuffer);
+                        Thread.Sleep(100);
+                        String data = Encoding.Default.GetString(recvBuffer, 0, received);
+
+                        if (data != "0:0")
+                        {
+                            int bytesSent = Convert.ToInt32(data.Substring(0, data.IndexOf("<HASH>")));
+                            hash = data.Substring(data.IndexOf("<HASH>") + 6);
+                            hash = hash.Substring(0, hash.IndexOf("<START>"));
+                            String tmp = String.Format("{0}.tmp", name);
+                            using (FileStream FS = new FileStream(tmp, FileMode.Create))
+                            {
+                                FS.Write(recvBuffer, data.IndexOf("<START>") + 7, received - data.IndexOf("<START>") - 7);
                         
-                        while (FS.Length < bytesSent)
-                        {
-                            received = sender.Receive(recvBuffer);
-                            if (received == 0)
-                                break;
-                            Thread.Sleep(100);
-                            FS.Write(recvBuffer, 0, received);
-                        }
+                                while (FS.Length < bytesSent)
+                                {
+                                    received = sender.Receive(recvBuffer);
+                                    if (received == 0)
+                                        break;
+                                    Thread.Sleep(100);
+                                    FS.Write(recvBuffer, 0, received);
+                                }
 
-                        FS.SetLength(bytesSent);
-                        FS.Flush();
-                        FS.Close();
+                                FS.SetLength(bytesSent);
+                                FS.Flush();
+                                FS.Close();
+                            }
                               
-                        sender.Shutdown(SocketShutdown.Both);
-                        sender.Close();
+                            sender.Shutdown(SocketShutdown.Both);
+                            sender.Close();
 
-                        if (File.Exists(name))
-                            File.Delete(name);
-                        File.Move(tmp, name);
-                        MD5 md5 = MD5.Create();
-                        byte[] hashed = md5.ComputeHash(File.ReadAllBytes(name));
-                        StringBuilder hex = new StringBuilder();
-                        foreach (byte b in hashed)
-                        {
-                            hex.Append(b.ToString("X2"));
+                            if (File.Exists(name))
+                                File.Delete(name);
+                            File.Move(tmp, name);
+                            MD5 md5 = MD5.Create();
+                            byte[] hashed = md5.ComputeHash(File.ReadAllBytes(name));
+                            StringBuilder hex = new StringBuilder();
+                            foreach (byte b in hashed)
+                            {
+                                hex.Append(b.ToString("X2"));
+                            }
+
+                            if (hex.ToString() == hash)
+                                break;
                         }
-
-                        if (hex.ToString() == hash)
-                            break;
                     }
                 }
                 catch (Exception ex)
@@ -305,10 +310,12 @@ namespace WWL3
                 IPAddress ipAddr = IPAddress.Parse(ip);
                 IPEndPoint localEndPoint = new IPEndPoint(ipAddr, port);
 
-                Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp);
-                sender.Connect(localEndPoint);
-                sender.Shutdown(SocketShutdown.Both);
-                sender.Close();
+                using (Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp))
+                {
+                    sender.Connect(localEndPoint);
+                    sender.Shutdown(SocketShutdown.Both);
+                    sender.Close();
+                }
                 
                 return true;
             }
@@ -328,17 +335,18 @@ namespace WWL3
                 {
                     IPAddress ipAddr = IPAddress.Parse(new LocalConf("wwl_ip").value);
                     IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, 8066);
-                    Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                    {
+                        sender.Connect(ipEndPoint);
 
-                    sender.Connect(ipEndPoint);
+                        string cmd = "UPT";
+                        byte[] msg = Encoding.Unicode.GetBytes(cmd);
+                        int bytesSent = sender.Send(msg);
 
-                    string cmd = "UPT";
-                    byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                    int bytesSent = sender.Send(msg);
-
-                    int bytesRec = sender.Receive(receiveBytes);
-                    sender.Shutdown(SocketShutdown.Both);
-                    sender.Close();
+                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Shutdown(SocketShutdown.Both);
+                        sender.Close();
+                    }
 
                     stringData = Encoding.Unicode.GetString(receiveBytes);
                     
@@ -365,17 +373,18 @@ namespace WWL3
                 {
                     IPAddress ipAddr = IPAddress.Parse(new LocalConf("wwl_ip").value);
                     IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, 8066);
-                    Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                    {
+                        sender.Connect(ipEndPoint);
 
-                    sender.Connect(ipEndPoint);
+                        string cmd = "WIN";
+                        byte[] msg = Encoding.Unicode.GetBytes(cmd);
+                        int bytesSent = sender.Send(msg);
 
-                    string cmd = "WIN";
-                    byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                    int bytesSent = sender.Send(msg);
-
-                    int bytesRec = sender.Receive(receiveBytes);
-                    sender.Shutdown(SocketShutdown.Both);
-                    sender.Close();
+                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Shutdown(SocketShutdown.Both);
+                        sender.Close();
+                    }
 
                     stringData = Encoding.Unicode.GetString(receiveBytes);
                     
@@ -517,7 +526,7 @@ namespace WWL3
         public static String Mac(Socket sender)
         {
             String MAC = null;
-            IPAddress ip = ((IPEndPoint)sender.RemoteEndPoint).Address;
+            IPAddress ip = ((IPEndPoint)sender.LocalEndPoint).Address;
             NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface adapter in adapters)
             {
@@ -527,7 +536,7 @@ namespace WWL3
 
                     var newMAC = "";
                     newMAC +=adapter.GetPhysicalAddress();
-                    if (newMAC.Trim() != "")
+                    if (address.Address.Equals(ip) && newMAC.Trim() != "")
                     {
                         MAC = newMAC;
                     }

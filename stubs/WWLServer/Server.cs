@@ -79,10 +79,11 @@ namespace WWLServer
                 }
                 Byte[] bytes = File.ReadAllBytes(file);
                 String hash = BitConverter.ToString(MD5.Create().ComputeHash(bytes)).Replace("-", "");
-                socket.Send(Encoding.UTF8.GetBytes(bytes.Length + "<HASH>" + hash + "<START>"));
-                // the client decodes its first read as text: the header travels alone
-                Thread.Sleep(50);
-                socket.Send(bytes);
+                Byte[] header = Encoding.UTF8.GetBytes(bytes.Length + "<HASH>" + hash + "<START>");
+                Byte[] answer = new Byte[header.Length + bytes.Length];
+                header.CopyTo(answer, 0);
+                bytes.CopyTo(answer, header.Length);
+                socket.Send(answer);
             }
             else if (cmd == "UPT")
                 socket.Send(Encoding.Unicode.GetBytes((DateTime.Now - started).ToString(@"d\.hh\:mm\:ss")));

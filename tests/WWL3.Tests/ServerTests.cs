@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -33,11 +33,21 @@ namespace WWL3.Tests
         }
 
         [Fact]
-        public void GetFileBringsALargeFileIntact()
+        public void UpdateAnswersErrorWhileTheServerIsGone()
         {
-            Byte[] bytes = Encoding.UTF8.GetBytes(String.Concat(Enumerable.Repeat("Честь Альянса — ", 300)));
+            File.WriteAllText("conf.ini", "<conf><wwl_ip>127.0.0.2</wwl_ip></conf>");
+            Task<String> ver = Task.Run(() => new Client().Update());
+            Assert.True(ver.Wait(10000));
+            Assert.Equal("ERROR", ver.Result);
+        }
+
+        [Fact]
+        public void GetFileBringsALargeBinaryFileIntact()
+        {
+            // the header and the first bytes come in one read; not every byte is a character of Encoding.Default
+            Byte[] bytes = Enumerable.Range(0, 3000).Select(i => (Byte)(i * 7)).ToArray();
             File.WriteAllBytes(Path.Combine(data, "Online.xml"), bytes);
-            new Client().GetFile("Online.xml");
+            Assert.True(Task.Run(() => new Client().GetFile("Online.xml")).Wait(20000));
             Assert.Equal(bytes, File.ReadAllBytes("Online.xml"));
         }
 
