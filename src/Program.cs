@@ -1,9 +1,7 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.IO;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using System.Diagnostics;
 using System.Management;
 using System.Net;
@@ -106,7 +104,7 @@ namespace WWL3
             Client client = new Client();
             client.GetFile("upd\\File.ini");
             String update = "ECHO Updating...\r\nping -n 3 127.0.0.1 > NULL\r\n";
-            String name = System.IO.File.ReadAllText("upd\\File.ini");
+            String name = File.ReadAllText("upd\\File.ini");
             do
             {
                 String name2 = name.Substring(0, name.IndexOf("%%"));
@@ -168,9 +166,9 @@ namespace WWL3
 
                         string cmd = "VER";
                         byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                        int bytesSent = sender.Send(msg);
+                        sender.Send(msg);
 
-                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Receive(receiveBytes);
                         sender.Shutdown(SocketShutdown.Both);
                         sender.Close();
                     }
@@ -205,9 +203,9 @@ namespace WWL3
 
                         string cmd = "CFG:"+name+"~~D";
                         byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                        int bytesSent = sender.Send(msg);
+                        sender.Send(msg);
 
-                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Receive(receiveBytes);
                         sender.Shutdown(SocketShutdown.Both);
                         sender.Close();
                     }
@@ -299,8 +297,6 @@ namespace WWL3
                 }
                 Thread.Sleep(2000);
             }
-
-            return ;
         }
 
         public Boolean Ping(String ip, Int32 port)
@@ -341,9 +337,9 @@ namespace WWL3
 
                         string cmd = "UPT";
                         byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                        int bytesSent = sender.Send(msg);
+                        sender.Send(msg);
 
-                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Receive(receiveBytes);
                         sender.Shutdown(SocketShutdown.Both);
                         sender.Close();
                     }
@@ -379,9 +375,9 @@ namespace WWL3
 
                         string cmd = "WIN";
                         byte[] msg = Encoding.Unicode.GetBytes(cmd);
-                        int bytesSent = sender.Send(msg);
+                        sender.Send(msg);
 
-                        int bytesRec = sender.Receive(receiveBytes);
+                        sender.Receive(receiveBytes);
                         sender.Shutdown(SocketShutdown.Both);
                         sender.Close();
                     }
@@ -406,7 +402,7 @@ namespace WWL3
     {
         public Log(String lg)
         {
-            String log = DateTime.Now + "\r\n" + lg.ToString() + "\r\n\r\n";
+            String log = DateTime.Now + "\r\n" + lg + "\r\n\r\n";
             while (true)
             {
                 try
@@ -533,9 +529,7 @@ namespace WWL3
                 IPInterfaceProperties ipProperties = adapter.GetIPProperties();
                 foreach (var address in ipProperties.UnicastAddresses)
                 {
-
-                    var newMAC = "";
-                    newMAC +=adapter.GetPhysicalAddress();
+                    String newMAC = adapter.GetPhysicalAddress().ToString();
                     if (address.Address.Equals(ip) && newMAC.Trim() != "")
                     {
                         MAC = newMAC;
