@@ -104,21 +104,21 @@ namespace WWL3
             Client client = new Client();
             client.GetFile("upd\\File.ini");
             String update = "ECHO Updating...\r\nping -n 3 127.0.0.1 > NULL\r\n";
-            String name = File.ReadAllText("upd\\File.ini");
+            String list = File.ReadAllText("upd\\File.ini");
             do
             {
-                String name2 = name.Substring(0, name.IndexOf("%%"));
-                name = name.Substring(name.IndexOf("%%") + 2);
-                String local = name2.Substring(name2.IndexOf("\\") + 1);
-                if (!IsInside("upd", name2) || !IsInside("upd", local) || !IsInside(Directory.GetCurrentDirectory(), local))
+                String entry = list.Substring(0, list.IndexOf("%%"));
+                list = list.Substring(list.IndexOf("%%") + 2);
+                String local = entry.Substring(entry.IndexOf("\\") + 1);
+                if (!IsInside("upd", entry) || !IsInside("upd", local) || !IsInside(Directory.GetCurrentDirectory(), local))
                 {
-                    new Log("Skipped update entry: " + name2);
+                    new Log("Skipped update entry: " + entry);
                     continue;
                 }
-                client.GetFile("upd\\" + name2);
+                client.GetFile("upd\\" + entry);
                 update += String.Format("ECHO OFF\r\nCOPY /Y /B \"upd\\{0}\" /B \"{0}\"\r\n", local);
             }
-            while (name != "");
+            while (list != "");
             update += "START WWL3.exe";
             File.WriteAllText("restart.bat", update);
         }
@@ -234,11 +234,11 @@ namespace WWL3
                 try
                 {
                     IPAddress ipAddr = IPAddress.Parse(new LocalConf("wwl_ip").value);
-                    IPEndPoint localEndPoint = new IPEndPoint(ipAddr, 8066);
+                    IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, 8066);
 
                     using (Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp))
                     {
-                        sender.Connect(localEndPoint);
+                        sender.Connect(ipEndPoint);
                     
                         string cmd = "FAL:"+name;
                         byte[] msg = Encoding.Unicode.GetBytes(cmd);
@@ -250,7 +250,7 @@ namespace WWL3
 
                         if (data != "0:0")
                         {
-                            int bytesSent = Convert.ToInt32(data.Substring(0, data.IndexOf("<HASH>")));
+                            int length = Convert.ToInt32(data.Substring(0, data.IndexOf("<HASH>")));
                             hash = data.Substring(data.IndexOf("<HASH>") + 6);
                             hash = hash.Substring(0, hash.IndexOf("<START>"));
                             String tmp = String.Format("{0}.tmp", name);
@@ -258,7 +258,7 @@ namespace WWL3
                             {
                                 FS.Write(recvBuffer, data.IndexOf("<START>") + 7, received - data.IndexOf("<START>") - 7);
                         
-                                while (FS.Length < bytesSent)
+                                while (FS.Length < length)
                                 {
                                     received = sender.Receive(recvBuffer);
                                     if (received == 0)
@@ -267,7 +267,7 @@ namespace WWL3
                                     FS.Write(recvBuffer, 0, received);
                                 }
 
-                                FS.SetLength(bytesSent);
+                                FS.SetLength(length);
                                 FS.Flush();
                                 FS.Close();
                             }
@@ -304,11 +304,11 @@ namespace WWL3
             try
             {
                 IPAddress ipAddr = IPAddress.Parse(ip);
-                IPEndPoint localEndPoint = new IPEndPoint(ipAddr, port);
+                IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, port);
 
                 using (Socket sender = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp))
                 {
-                    sender.Connect(localEndPoint);
+                    sender.Connect(ipEndPoint);
                     sender.Shutdown(SocketShutdown.Both);
                     sender.Close();
                 }
@@ -507,9 +507,9 @@ namespace WWL3
                 break;
             }            
 
-            Byte[] plaintText = Encoding.UTF8.GetBytes(hash);
+            Byte[] plainText = Encoding.UTF8.GetBytes(hash);
             MD5 md5 = MD5.Create();
-            byte[] hashed = md5.ComputeHash(plaintText);
+            byte[] hashed = md5.ComputeHash(plainText);
             StringBuilder hex = new StringBuilder();
             foreach (byte b in hashed)
             {
